@@ -29,6 +29,8 @@ using LanneTra.OverExtend.Services;
 using LanneTra.Services;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(LanneTra.OverExtend.OverExtendMod), "Over Extend", "1.0.0", "LanneTra")]
+
 namespace LanneTra.OverExtend;
 
 /// <summary>

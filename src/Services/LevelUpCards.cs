@@ -8,15 +8,12 @@
  */
 namespace LanneTra.OverExtend.Services;
 
-using Behaviours;
 using Data;
 using Il2CppContent.Scripts.Data_Management.Pickups.PickupSo;
-using Il2CppContent.Scripts.Data_Management.Weapons.WeaponSo;
 using Il2CppContent.Scripts.Zenject.Systems.PlayerStats.Systems;
 using Il2CppContent.Scripts.Zenject.Systems.Perks.Systems;
 using Il2CppContent.Scripts.Zenject.Systems.Pickups.Systems;
 using Il2CppContent.Scripts.Zenject.Systems.Tems.Systems;
-using Il2CppContent.Scripts.Zenject.Tools.Constants;
 using Il2CppContent.UI.Menus.LevelUp.Scripts.Displayer.Interfaces;
 using Il2CppContent.UI.Menus.LevelUp.Scripts;
 using Il2CppInterop.Runtime;

@@ -14,6 +14,7 @@ using Il2CppContent.UI.Menus.Pause.Scripts;
 using Il2CppContent.UI.Widgets.PerkInfo.TechInfo;
 using Il2CppTMPro;
 using MelonLoader;
+using LanneTra.OverExtend.Models;
 using LanneTra.Services;
 using LanneTra.UI.Services;
 using UnityEngine;
@@ -42,6 +43,42 @@ internal static class PauseCard
     /// Horizontal gap, in canvas units, between the game's card and the copy.
     /// </summary>
     const float PanelGap = 71f;
+
+    /// <summary>
+    /// Follows the active pause menu: the copy shows the recap of the technique the game's card
+    /// shows, and hides when there is no menu or that technique received no card.
+    /// </summary>
+    internal static void Update(PauseMenu? menu)
+    {
+        if (menu == null)
+        {
+            if (_card != null && _card.activeSelf) _card.SetActive(false);
+            return;
+        }
+        if (menu.Pointer != _menu)
+        {
+            Create(menu);
+            _state = null;
+        }
+        if (_card == null) return;
+        var widget = menu.perkCardWidget;
+        TechTotal? total = null;
+        if (widget != null && Shown.TryGetValue(widget.Pointer, out var shown))
+            OverExtendMod.Totals.TryGetValue(shown.Place, out total);
+        if (total == null)
+        {
+            if (_card.activeSelf) _card.SetActive(false);
+            return;
+        }
+        if (!_card.activeSelf) _card.SetActive(true);
+        var title = $"{RecapPanel.Name(total)} ×{total.Cards}";
+        var body = string.Join("\n", RecapPanel.StatLines(total));
+        if (title + "\n" + body == _state) return;
+        _state = title + "\n" + body;
+        if (_title != null) _title.text = title;
+        if (_body != null) _body.text = body;
+        Grow();
+    }
 
     /// <summary>Clone the pause menu's description card beside it.</summary>
     static void Create(PauseMenu menu)

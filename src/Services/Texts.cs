@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Il2CppContent.Scripts.Data_Management.Stats;
 using LanneTra.OverExtend.Models;
+using StatSo = Il2CppContent.Scripts.Data_Management.Stats.StatSo;
 using L = LanneTra.Data.Services.Localization;
 
 namespace LanneTra.OverExtend.Services;
