@@ -27,7 +27,7 @@ for (string? line; (line = Console.ReadLine()) != null;)
     bool done = words[0] switch
     {
         "levelup" => Do(world.LevelUp),
-        "click" => World.Click(rest),
+        "click" => world.Click(rest),
         "choose" => int.TryParse(rest, out int n) && world.Choose(n),
         "pause" => int.TryParse(rest, out int p) && world.Pause(p),
         "resume" => Do(world.Resume),

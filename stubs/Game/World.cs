@@ -162,7 +162,7 @@ public sealed class World
     public void GainXp(float amount) { Stats!.GainXp(amount); Refresh(); }
 
     /// <summary>Clicks the visible button with this label; false when there is none.</summary>
-    public static bool Click(string label)
+    public bool Click(string label)
     {
         Button? button = UnityEngine.Object.FindObjectsOfType<Button>(false)
             .FirstOrDefault(b => b.GetComponentInChildren<TMP_Text>(false)?.text == label);
