@@ -205,7 +205,6 @@ public class Transform : Component
     }
 
     public Transform GetChild(int index) => Children[index];
-    public int GetSiblingIndex() => Parent?.Children.IndexOf(this) ?? 0;
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
     public void SetSiblingIndex(int index)
@@ -365,7 +364,7 @@ public struct Vector4
 
 public struct Quaternion
 {
-    public float x, y, z, w;
+    public float w;
     public static Quaternion identity => new() { w = 1 };
 }
 

@@ -11,7 +11,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action> _listeners = new();
         public void AddListener(Action listener) => _listeners.Add(listener);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (Action listener in _listeners.ToList()) listener(); }
     }
 }
@@ -71,7 +70,6 @@ namespace UnityEngine.UI
         public float preferredWidth { get; set; } = -1;
         public float preferredHeight { get; set; } = -1;
         public float flexibleWidth { get; set; } = -1;
-        public float flexibleHeight { get; set; } = -1;
     }
 
     public class HorizontalOrVerticalLayoutGroup : Behaviour

@@ -27,7 +27,6 @@ public abstract class MelonMod
     /// <summary>Every mod loaded so far, in load order.</summary>
     public static readonly List<MelonMod> Loaded = new();
 
-    public MelonInfoAttribute Info { get; private set; } = null!;
     public MelonLogger.Instance LoggerInstance { get; private set; } = null!;
     public HarmonyLib.Harmony HarmonyInstance { get; private set; } = null!;
 
@@ -40,7 +39,6 @@ public abstract class MelonMod
         MelonInfoAttribute info = assembly.GetCustomAttribute<MelonInfoAttribute>()
             ?? throw new InvalidOperationException($"{assembly.GetName().Name} has no MelonInfo.");
         var mod = (MelonMod)Activator.CreateInstance(info.SystemType)!;
-        mod.Info = info;
         mod.LoggerInstance = new MelonLogger.Instance(info.Name);
         mod.HarmonyInstance = new HarmonyLib.Harmony(info.Author + "." + info.Name);
         mod.HarmonyInstance.PatchAll(assembly);
@@ -94,7 +92,7 @@ public sealed class MelonPreferences_Category
     public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string? display_name = null,
         string? description = null, bool is_hidden = false)
     {
-        var entry = new MelonPreferences_Entry<T>(identifier, default_value, display_name ?? identifier, description, is_hidden);
+        var entry = new MelonPreferences_Entry<T>(identifier, default_value, description, is_hidden);
         TomlTable? table = MelonPreferences.Table(Identifier);
         if (table != null && table.ContainsKey(identifier))
             entry.Value = (T)Convert.ChangeType(table.GetValue(identifier).StringValue, typeof(T),
@@ -105,14 +103,11 @@ public sealed class MelonPreferences_Category
 
 public sealed class MelonPreferences_Entry<T>
 {
-    internal MelonPreferences_Entry(string identifier, T defaultValue, string displayName, string? description, bool isHidden)
-        => (Identifier, DefaultValue, Value, DisplayName, Description, IsHidden) =
-            (identifier, defaultValue, defaultValue, displayName, description, isHidden);
+    internal MelonPreferences_Entry(string identifier, T value, string? description, bool isHidden)
+        => (Identifier, Value, Description, IsHidden) = (identifier, value, description, isHidden);
 
     public string Identifier { get; }
-    public T DefaultValue { get; }
     public T Value { get; set; }
-    public string DisplayName { get; }
     public string? Description { get; }
     public bool IsHidden { get; }
 }
