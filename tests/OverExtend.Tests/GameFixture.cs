@@ -21,7 +21,7 @@ namespace OverExtend.Tests;
 [CollectionDefinition("Game")]
 public sealed class GameCollection : ICollectionFixture<GameFixture> { }
 
-public sealed class GameFixture
+public sealed class GameFixture : IDisposable
 {
     public readonly string Folder = Directory.CreateTempSubdirectory("overextend").FullName;
     public readonly World World;
@@ -40,6 +40,12 @@ public sealed class GameFixture
         });
         World = world!;
         Tuning = File.ReadAllText(TuningFile.PathIn(Folder));
+    }
+
+    public void Dispose()
+    {
+        Environment.CurrentDirectory = Path.GetTempPath();
+        Directory.Delete(Folder, true);
     }
 
     /// <summary>A new run, the tuning file as the game wrote it, in French.</summary>
