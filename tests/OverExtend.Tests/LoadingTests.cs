@@ -3,7 +3,6 @@
  * game's methods, its preferences created with their defaults.
  */
 using HarmonyLib;
-using Il2CppContent.UI.Menus.LevelUp.Scripts;
 using LanneTra.OverExtend;
 using MelonLoader;
 using Xunit;

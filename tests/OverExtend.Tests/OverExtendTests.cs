@@ -3,7 +3,6 @@
  * the game's options; and the rules: the full build's conditions, the weighted pick, a build that
  * isn't full, the value formats, a reused card's footer, a menu without a reroll button.
  */
-using Il2CppContent.Scripts.Data_Management.Modifiers;
 using Il2CppContent.Scripts.Data_Management.Perks;
 using Il2CppContent.Scripts.Zenject.Services.Localization.Services;
 using Il2CppContent.Scripts.Zenject.Systems.Perks.Systems;
@@ -16,7 +15,6 @@ using Il2CppI2.Loc;
 using Il2CppZenject;
 using LanneTra.OverExtend;
 using LanneTra.OverExtend.Services;
-using UnityEngine;
 using Xunit;
 using Mode = Il2CppContent.Scripts.Data_Management.Modifiers.Modifier.ModifierDisplayMode;
 

@@ -4,7 +4,6 @@
  */
 using Il2CppContent.Scripts.Data_Management.Modifiers;
 using Il2CppContent.Scripts.Data_Management.Perks.Techniques;
-using LanneTra.Data.Services;
 using LanneTra.OverExtend;
 using LanneTra.OverExtend.Models;
 using LanneTra.OverExtend.Services;
