@@ -302,6 +302,8 @@ internal static class RecapPanel
     /// <summary>Build the backdrop, window, grid and close button.</summary>
     static void Create()
     {
+        // Une fenêtre neuve n'a pas encore de cartes : elle est remplie au même tour.
+        _shown = null;
         // Ancré au plein écran.
         _root = UiBuilder.CreateChild(UiBuilder.Canvas.transform, "LanneTra.OverExtend.Recap");
         // The root fills the whole canvas.

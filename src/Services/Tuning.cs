@@ -1,10 +1,11 @@
 /*
  * Keeps the per-technique tuning in memory as a TuningFile mirrored from a file in the current
  * directory. Reload re-reads the file only when its last write time differs from the recorded
- * stamp, and keeps the previous settings if parsing fails. Generate, and For for a single
- * technique, compute level gains from game data and pass them to Complete. Complete only adds
- * missing techniques and stats, never overwriting entered values. Save sorts, writes and records
- * the new stamp so the mod's own write does not trigger a reload.
+ * stamp, and keeps the previous settings if parsing fails, writing nothing over that file until
+ * it reads again. Generate, and For for a single technique, compute level gains from game data
+ * and pass them to Complete. Complete only adds missing techniques and stats, never overwriting
+ * entered values. Save sorts, writes and records the new stamp so the mod's own write does not
+ * trigger a reload.
  */
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,6 +35,10 @@ internal static class Tuning
     /// </summary>
     static System.DateTime _stamp;
     static bool _loaded;
+    /// <summary>
+    /// Set while the file on disk does not parse, so Save leaves the user's text alone.
+    /// </summary>
+    static bool _unreadable;
 
     /// <summary>
     /// Resolved from the current directory at each use, not fixed at startup.
@@ -52,6 +57,7 @@ internal static class Tuning
             if (_loaded && stamp == _stamp) return;
             _loaded = true;
             _stamp = stamp;
+            _unreadable = false;
             // No file: nothing is read and the settings already in memory stay in use.
             if (stamp == default) return;
             // The stamp is already recorded, so an unreadable file is not retried until it is
@@ -64,6 +70,7 @@ internal static class Tuning
             }
             else
             {
+                _unreadable = true;
                 OverExtendMod.Log.Warning($"{FilePath} illisible, réglages précédents gardés : {error}");
             }
         }
@@ -82,7 +89,7 @@ internal static class Tuning
         try
         {
             // Reloading first makes Complete merge into the latest hand edits, so the later Save
-            // does not write over them.
+            // does not write over them; an unreadable file is not written at all.
             Reload();
             // Maps each synergy tech's pointer to the base tech of its first recipe. Grouping
             // avoids duplicate keys when several recipes produce the same synergy tech, and
@@ -224,6 +231,12 @@ internal static class Tuning
     {
         try
         {
+            // Un fichier illisible garde le texte saisi : les ajouts restent en mémoire.
+            if (_unreadable)
+            {
+                OverExtendMod.Log.Warning($"Réglages non enregistrés ({why}) : {FilePath} illisible.");
+                return;
+            }
             // Sorting by display name, ignoring case, also reorders the list in memory after every
             // save.
             _file.Techs.Sort((a, b) => string.Compare(a.Name, b.Name, System.StringComparison.OrdinalIgnoreCase));

@@ -70,6 +70,9 @@ public sealed class RecapTests(GameFixture game)
         game.World.Click("Récap Over Extend");
         GameFixture.Frames();
         Assert.True(Window()!.activeSelf);
+        UnityEngine.Object.Destroy(Window());
+        GameFixture.Frames();
+        Assert.Contains("Toupie", GameFixture.Texts(Window()!));
         game.World.Choose(1);
         GameFixture.Frames();
         Assert.False(Window()!.activeSelf);

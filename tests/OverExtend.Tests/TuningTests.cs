@@ -63,13 +63,19 @@ public sealed class TuningTests(GameFixture game)
     public void AnUnreadableFileKeepsThePreviousSettings()
     {
         game.NewRun();
-        game.Tune(f => f.Techs.Single(t => t.Id == "Tech_Spin").Weight = 0);
+        game.Tune(f =>
+        {
+            f.Techs.Single(t => t.Id == "Tech_Spin").Weight = 0;
+            f.Techs.RemoveAll(t => t.Id == "Tech_Blade");
+        });
         Tuning.Reload();
         Assert.Equal(0, Tuning.TechWeight(game.Tech("Tech_Spin")));
         game.Write("{ \"Techs\": [ oops");
         string log = GameFixture.Capture(Tuning.Reload);
         Assert.Contains("illisible, réglages précédents gardés", log);
         Assert.Equal(0, Tuning.TechWeight(game.Tech("Tech_Spin")));
+        Tuning.Generate();
+        Assert.Equal("{ \"Techs\": [ oops", File.ReadAllText(TuningFile.PathIn(game.Folder)));
     }
 
     [Fact]
