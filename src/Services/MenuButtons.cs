@@ -150,11 +150,11 @@ internal static class MenuButtons
             Button? twin = reroll.GetComponent<Button>();
             if (twin is not null)
             {
-                if (go.GetComponent<Button>() is { } toill)
+                if (go.GetComponent<Button>() is { } button)
                 {
-                    toill.transition = twin.transition;
-                    toill.colors = twin.colors;
-                    toill.spriteState = twin.spriteState;
+                    button.transition = twin.transition;
+                    button.colors = twin.colors;
+                    button.spriteState = twin.spriteState;
                 }
             }
 
