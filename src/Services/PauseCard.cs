@@ -19,7 +19,6 @@ using LanneTra.Services;
 using LanneTra.UI.Services;
 using UnityEngine;
 using UnityEngine.UI;
-using PerkCard = Il2CppContent.UI.Widgets.PerkInfo.TechInfo.PerkCardWidget;
 
 namespace LanneTra.OverExtend.Services;
 
@@ -27,9 +26,9 @@ namespace LanneTra.OverExtend.Services;
 internal static class PauseCard
 {
     /// <summary>
-    /// Keyed by native pointer; each value pairs a second pointer with a name.
+    /// Keyed by the pause card widget's pointer; each value is the pointer and name of the perk it shows.
     /// </summary>
-    internal static readonly Dictionary<IntPtr, (IntPtr Place, string Name)> Shown = [];
+    internal static readonly Dictionary<IntPtr, (IntPtr Perk, string Name)> Shown = [];
     static GameObject _card;
     static TMP_Text _title, _body;
     /// <summary>
@@ -64,7 +63,7 @@ internal static class PauseCard
         var widget = menu.perkCardWidget;
         TechTotal? total = null;
         if (widget != null && Shown.TryGetValue(widget.Pointer, out var shown))
-            OverExtendMod.Totals.TryGetValue(shown.Place, out total);
+            OverExtendMod.Totals.TryGetValue(shown.Perk, out total);
         if (total == null)
         {
             if (_card.activeSelf) _card.SetActive(false);
@@ -105,7 +104,7 @@ internal static class PauseCard
         // If cloning fails, _card stays null and Grow does nothing.
         if (card == null) return;
         // Removes the card widget scripts from the copy, so only this class drives its labels.
-        foreach (var widget in card.GetComponentsInChildren<PerkCard>(true))
+        foreach (var widget in card.GetComponentsInChildren<PerkCardWidget>(true))
         {
             UnityEngine.Object.Destroy(widget);
         }
