@@ -59,14 +59,14 @@ internal static class LevelUpCards
                 $"techniques à monter {tracked.Count}, Over Extend {active}.");
             OverExtendMod.Log.Msg($"Build : {OverExtendMod.BuildState(stats)}");
 
-            bool recapInPlay = OverExtendMod.RecapStub.Value;
-            if (recapInPlay) StubTotals.Fill(stats);
+            bool recapStub = OverExtendMod.RecapStub.Value;
+            if (recapStub) StubTotals.Fill(stats);
             // Offers Over Extend when it is possible but not yet active. Offers random once it is
             // active but not random. Offers recap when there are totals to show and the mode or
             // the recap stub is on.
             MenuButtons.Show(menu, overExtend: show && tracked.Count > 0 && !active,
                                    random:     show && tracked.Count > 0 && active && !OverExtendMod.IsRandom(stats),
-                                   recap:      (active || recapInPlay) && OverExtendMod.Totals.Count > 0);
+                                   recap:      (active || recapStub) && OverExtendMod.Totals.Count > 0);
             // In every other case the game's list is left untouched.
             if (!show || !active || tracked.Count == 0) return;
 
