@@ -110,7 +110,7 @@ internal static class Tuning
                     && supers.GetValueOrDefault(tech.Pointer) is { } basis)
                     so = basis;
                 // Gains are taken at the max level of whichever technique supplies them.
-                var gains = OverExtendMod.Gains(so, so == tech ? tech.maxLevel : so.maxLevel);
+                var gains = OverExtendMod.Gains(so, so.maxLevel);
                 // Techniques with no gains never get an entry in the file.
                 if (gains.Count == 0) continue;
                 // The entry is always keyed by the technique itself, even when the gains came from
