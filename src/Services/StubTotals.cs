@@ -58,27 +58,27 @@ internal static class StubTotals
 
         // Each entry keeps the model's pointer as its Totals key; when PerkSo is not a
         // PlayerTechSo, so is null and only the name and icon are used.
-        List<(nint pointer, PlayerTechSo? so, string name, Sprite? icon)> active = stats.EquippedTechs.ToManaged().Where(t => t != null).Select(t => (t.Pointer, t.PerkSo?.TryCast<PlayerTechSo>(), t.Name, t.Icon)).ToList();
+        List<(nint pointer, PlayerTechSo? so, string name, Sprite? icon)> listed = stats.EquippedTechs.ToManaged().Where(t => t != null).Select(t => (t.Pointer, t.PerkSo?.TryCast<PlayerTechSo>(), t.Name, t.Icon)).ToList();
 
         PerkModel? live = stats.ActiveTech;
         if (live != null)
         {
             // The active technique goes first in the list.
-            active.Insert(0, (live.Pointer, live.PerkSo?.TryCast<PlayerTechSo>(), live.Name, live.Icon));
+            listed.Insert(0, (live.Pointer, live.PerkSo?.TryCast<PlayerTechSo>(), live.Name, live.Icon));
         }
 
         foreach (PlayerTechSo so in GameDb.AllPlayerTechs)
         {
-            if (active.Count >= shown)
+            if (listed.Count >= shown)
             {
                 break;
             }
 
             // Ghost and synergy techniques are skipped, as is any asset already listed; entries
             // added here use the asset's own pointer as their key.
-            if (so is { isGhost: false, isSynergy: false } && !active.Any(t => t.so != null && t.so.Pointer == so.Pointer))
+            if (so is { isGhost: false, isSynergy: false } && !listed.Any(t => t.so != null && t.so.Pointer == so.Pointer))
             {
-                active.Add((so.Pointer, so, so.name, so.sprite));
+                listed.Add((so.Pointer, so, so.name, so.sprite));
             }
         }
 
@@ -87,7 +87,7 @@ internal static class StubTotals
         int card = 0;
         // Take caps the list at shown, since the active and equipped techniques alone may already
         // exceed it.
-        foreach ((nint pointer, PlayerTechSo? so, string name, Sprite? icon) in active.Take(shown))
+        foreach ((nint pointer, PlayerTechSo? so, string name, Sprite? icon) in listed.Take(shown))
         {
             // Cards rises by 4 per technique in list order: 3, 7, 11, 15 and so on.
             TechTotal total = new()
